@@ -161,7 +161,7 @@ namespace Nioh3CZ
         }
     }
 
-    class InstallerForm : Form
+    class InstallerFormV1 : Form
     {
         TextBox txtGamePath;
         Button btnBrowse;
@@ -170,7 +170,7 @@ namespace Nioh3CZ
         RichTextBox txtLog;
         ProgressBar progressBar;
 
-        public InstallerForm()
+        public InstallerFormV1()
         {
             Text = "Nioh 3 - Cesky Preklad";
             Size = new Size(620, 680);
