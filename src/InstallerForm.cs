@@ -483,6 +483,7 @@ namespace Nioh3CZ
 
             progressBar.Value = 30;
 
+            bool fontsInstalled = false;
             if (hasFonts)
             {
                 if (!Directory.Exists(packageDir))
@@ -505,7 +506,7 @@ namespace Nioh3CZ
                     progressBar.Value = 40;
 
                     Log(string.Format("[5/{0}] Instaluji české fonty...", totalSteps), Color.White);
-                    InstallFonts(packageDir, fontPatchData, repackInfoData);
+                    fontsInstalled = InstallFonts(packageDir, fontPatchData, repackInfoData);
                     progressBar.Value = 50;
                 }
             }
@@ -515,22 +516,22 @@ namespace Nioh3CZ
             Log("=== INSTALACE DOKONČENA ===", Color.Lime);
             Log("", Color.White);
             Log("Český překlad byl úspěšně nainstalován!", Color.White);
-            if (hasFonts)
+            if (fontsInstalled)
                 Log("České fonty s diakritikou nainstalovány.", Color.White);
             Log("", Color.White);
             Log("⚠ Ve hře nastav jazyk na English.", Color.FromArgb(220, 160, 40));
         }
 
         // ========== Font installation ==========
-        void InstallFonts(string packageDir, byte[] fontPatchData, byte[] repackInfoData)
+        bool InstallFonts(string packageDir, byte[] fontPatchData, byte[] repackInfoData)
         {
             string currentFdata = Path.Combine(packageDir, FdataFileName);
             string originalFdata = currentFdata + ".original";
             string currentRdb = Path.Combine(packageDir, RdbFileName);
             string originalRdb = currentRdb + ".original";
 
-            if (!File.Exists(currentFdata)) { Log("  [VAROVÁNÍ] 0x1de46c40.fdata nenalezen, fonty přeskočeny.", Color.Yellow); return; }
-            if (!File.Exists(currentRdb)) { Log("  [VAROVÁNÍ] root.rdb nenalezen, fonty přeskočeny.", Color.Yellow); return; }
+            if (!File.Exists(currentFdata)) { Log("  [VAROVÁNÍ] 0x1de46c40.fdata nenalezen, fonty přeskočeny.", Color.Yellow); return false; }
+            if (!File.Exists(currentRdb)) { Log("  [VAROVÁNÍ] root.rdb nenalezen, fonty přeskočeny.", Color.Yellow); return false; }
 
             // Repack table layout: a 32-bit count, then one 12-byte record per entry holding three
             // 32-bit values. Entry i starts at byte 4 + i * 12, so entry 2 starts at byte 28.
@@ -677,6 +678,7 @@ namespace Nioh3CZ
                 File.WriteAllBytes(currentRdb, rdbOut.ToArray());
                 Log(string.Format("  {0} fontů aktualizováno v RDB", patchedCount), Color.FromArgb(200, 160, 50));
             }
+            return true;
         }
 
         // ========== Odinstalace ==========

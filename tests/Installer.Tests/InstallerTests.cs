@@ -102,6 +102,7 @@ public class InstallerTests : IDisposable
         string log = Click("btnInstall");
 
         Assert.Contains("[VAROVÁNÍ] Složka 'package' nenalezena", log);
+        Assert.DoesNotContain("České fonty s diakritikou nainstalovány.", log);
         foreach (string pak in PakFiles)
         {
             Assert.Equal(Resource(pak + ".enc"), File.ReadAllBytes(Archive(pak)));
@@ -150,7 +151,7 @@ public class InstallerTests : IDisposable
 
         Click("btnInstall");
         byte[] firstFdata = File.ReadAllBytes(Package("0x1de46c40.fdata")), firstRdb = File.ReadAllBytes(Package("root.rdb"));
-        Click("btnInstall");
+        Assert.Contains("České fonty s diakritikou nainstalovány.", Click("btnInstall"));
 
         Assert.Equal(fdata.Concat(new byte[12]).Concat(font), firstFdata);
         byte[] expected = (byte[])rdb.Clone();
