@@ -535,9 +535,9 @@ namespace Nioh3CZ
 
             // Repack table layout: a 32-bit count, then one 12-byte record per entry holding three
             // 32-bit values. Entry i starts at byte 4 + i * 12, so entry 2 starts at byte 28.
-            int NUM_ENTRIES = BitConverter.ToInt32(repackInfoData, 0);
-            uint[][] repackInfo = new uint[NUM_ENTRIES][];
-            for (int i = 0; i < NUM_ENTRIES; i++)
+            int entryCount = BitConverter.ToInt32(repackInfoData, 0);
+            uint[][] repackInfo = new uint[entryCount][];
+            for (int i = 0; i < entryCount; i++)
             {
                 uint oldOff = BitConverter.ToUInt32(repackInfoData, 4 + i * 12);
                 uint oldSz = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 4);
@@ -545,7 +545,7 @@ namespace Nioh3CZ
                 repackInfo[i] = new[] { oldOff, oldSz, newSz };
             }
 
-            Log(string.Format("  Fontů k instalaci: {0}", NUM_ENTRIES), Color.Gray);
+            Log(string.Format("  Fontů k instalaci: {0}", entryCount), Color.Gray);
 
             // Backup originals
             if (!File.Exists(originalFdata))
