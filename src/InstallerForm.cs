@@ -286,7 +286,7 @@ namespace Nioh3CZ
             foreach (string drive in new[] { "C", "D", "E", "F" })
             foreach (string path in new[] { @"Program Files (x86)\Steam", "SteamLibrary", "Steam" })
             {
-                string gamePath = drive + @":\" + path + @"\steamapps\common\Nioh3";
+                string gamePath = drive + @":\" + path + @"\steamapps\common\" + SteamFolderName;
                 if (ValidateGamePath(gamePath))
                 {
                     txtGamePath.Text = gamePath;
