@@ -646,21 +646,16 @@ namespace Nioh3CZ
                         var block = new byte[blockTotal];
                         Array.Copy(rdb, pos, block, 0, blockTotal);
 
-                        byte[] newTshBytes = BitConverter.GetBytes(newTsh);
-                        Array.Copy(newTshBytes, 0, block, 24, 8);
+                        Array.Copy(BitConverter.GetBytes(newTsh), 0, block, 24, 8);
                         uint flags = BitConverter.ToUInt32(block, 44);
                         // Clears only bit 20 (mask 0x00100000) of the flag word at block offset 44
                         // and keeps every other bit.
-                        uint newFlags = flags & 0xFFEFFFFF;
-                        byte[] newFlagsBytes = BitConverter.GetBytes(newFlags);
-                        Array.Copy(newFlagsBytes, 0, block, 44, 4);
+                        Array.Copy(BitConverter.GetBytes(flags & 0xFFEFFFFF), 0, block, 44, 4);
 
                         // The new location goes in as 4 bytes at offset 58 and the size as 4 bytes
                         // at offset 62, so a patched block must be at least 66 bytes long.
-                        byte[] offBytes = BitConverter.GetBytes((uint)newOffset);
-                        Array.Copy(offBytes, 0, block, 58, 4);
-                        byte[] sizeBytes = BitConverter.GetBytes(newSize);
-                        Array.Copy(sizeBytes, 0, block, 62, 4);
+                        Array.Copy(BitConverter.GetBytes((uint)newOffset), 0, block, 58, 4);
+                        Array.Copy(BitConverter.GetBytes(newSize), 0, block, 62, 4);
 
                         rdbOut.Write(block, 0, block.Length);
                         patchedCount++;
