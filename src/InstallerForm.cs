@@ -420,7 +420,7 @@ namespace Nioh3CZ
         void Install(string gamePath)
         {
             Log("=== INSTALACE ČESKÉHO PŘEKLADU ===", Color.FromArgb(200, 160, 50));
-            Log("", null);
+            Log("");
 
             Assembly asm = Assembly.GetExecutingAssembly();
             string archiveDir = Path.Combine(gamePath, "archive");
@@ -706,7 +706,7 @@ namespace Nioh3CZ
         void Uninstall(string gamePath)
         {
             Log("=== ODINSTALACE ===", Color.FromArgb(200, 160, 50));
-            Log("", null);
+            Log("");
 
             string archiveDir = Path.Combine(gamePath, "archive");
             string packageDir = Path.Combine(gamePath, PackageSubPath);
